@@ -51,7 +51,7 @@ namespace CYREMEX.Engine.Cpu
       Assert.Equal(flags, cpu.F);
     }
 
-    // LD BC,00ffh; PUSH BC; POP AF puts the flags into F; a jump taken skips INC B.
+    // LD BC,flags; PUSH BC; POP AF puts the flags into F; a jump taken skips INC B.
     [Theory]
     [InlineData(0x40, false, new byte[] { 0xC2, 0x0A, 0x00 })] // JP NZ
     [InlineData(0x04, true, new byte[] { 0xEA, 0x0A, 0x00 })]  // JP PE
